@@ -49,7 +49,7 @@ namespace CydeRex
                         Log.Warning("'FtpUser' not set in {0}, upload will not work", configPath);
 
                     if (string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["PrivateKeyPath"]))
-                        Log.Warning("'PrivateKey' not set in {0}, upload will not work", configPath);
+                        Log.Warning("'PrivateKeyPath' not set in {0}, upload will not work", configPath);
 
                     var excludeDepts = ConfigurationManager.AppSettings["ExcludeDepartments"];
                     if (!string.IsNullOrWhiteSpace(excludeDepts))

@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml.Linq;
+using Xunit;
+
+// The program holds one machine-wide mutex, so its runs must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ExportDoorDash.Tests
+{
+    /// <summary>
+    /// A copy of the built program in a folder of its own, with its .config changed for the case.
+    /// </summary>
+    public class Job : IDisposable
+    {
+        public string Dir { get; } = Path.Combine(Path.GetTempPath(), "ExportDoorDash-" + Guid.NewGuid().ToString("N"));
+
+        public string Output { get; private set; }
+
+        private readonly string _config;
+
+        public Job()
+        {
+            var programDir = typeof(Job).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProgramDir").Value;
+            foreach (var file in Directory.GetFiles(programDir, "*", SearchOption.AllDirectories))
+            {
+                var dest = Path.Combine(Dir, Path.GetRelativePath(programDir, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(dest));
+                File.Copy(file, dest);
+            }
+
+            _config = Path.Combine(Dir, "ExportDoorDash.dll.config");
+        }
+
+        /// <summary>
+        /// Sets an appSetting; null removes it.
+        /// </summary>
+        public Job Set(string key, string value)
+        {
+            var doc = XDocument.Load(_config);
+            var settings = doc.Root.Element("appSettings");
+            settings.Elements("add").Where(e => (string)e.Attribute("key") == key).Remove();
+            if (value != null)
+                settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+            doc.Save(_config);
+            return this;
+        }
+
+        /// <summary>
+        /// Runs the program in its folder and returns its exit code; what it printed is in Output.
+        /// </summary>
+        public int Run()
+        {
+            var psi = new ProcessStartInfo("dotnet", "ExportDoorDash.dll")
+            {
+                WorkingDirectory = Dir,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (var process = Process.Start(psi))
+            {
+                var stderr = process.StandardError.ReadToEndAsync();
+                Output = process.StandardOutput.ReadToEnd() + stderr.Result;
+                Assert.True(process.WaitForExit(120000), "the program did not end");
+                return process.ExitCode;
+            }
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Dir, true);
+        }
+    }
+}

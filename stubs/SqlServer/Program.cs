@@ -60,16 +60,14 @@ namespace SqlServer
                         else if (type == 0x10)
                             pg = Login(tds, message);
                         else if (type == 0x01)
-                            Execute(tds, pg, Batch(message), new Dictionary<string, int>(), new List<object>());
+                            Execute(tds, pg, Batch(message), new Dictionary<string, int>(), new List<string>());
                         else if (type == 0x03)
                         {
                             var names = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                            var values = new List<object>();
+                            var values = new List<string>();
                             var sql = Rpc(message, names, values);
                             Execute(tds, pg, sql, names, values);
                         }
-                        else if (type == 0x06)
-                            tds.Send(Done(new Writer(), 0x20, 0).ToArray());
                     }
                 }
             }
@@ -141,7 +139,7 @@ namespace SqlServer
         /// An RPC of sp_executesql: the statement, its parameter declaration, then the named values,
         /// which go into the statement as $1, $2, ...
         /// </summary>
-        static string Rpc(byte[] message, Dictionary<string, int> names, List<object> values)
+        static string Rpc(byte[] message, Dictionary<string, int> names, List<string> values)
         {
             var r = new Reader(message, BitConverter.ToInt32(message, 0));
             if (r.UShort() != 0xFFFF || r.UShort() != 10)
@@ -155,7 +153,7 @@ namespace SqlServer
                 r.Byte(); // status flags
                 var value = r.Value();
                 if (i == 0)
-                    sql = (string)value;
+                    sql = value;
                 else if (i > 1)
                 {
                     values.Add(value);
@@ -166,7 +164,7 @@ namespace SqlServer
             return sql;
         }
 
-        static void Execute(Tds tds, NpgsqlConnection pg, string sql, Dictionary<string, int> names, List<object> values)
+        static void Execute(Tds tds, NpgsqlConnection pg, string sql, Dictionary<string, int> names, List<string> values)
         {
             var w = new Writer();
             try
@@ -174,25 +172,14 @@ namespace SqlServer
                 using (var cmd = new NpgsqlCommand(Dialect.Translate(sql, names), pg))
                 {
                     cmd.CommandTimeout = 0;
+                    // untyped, so PostgreSQL converts the text by context as SQL Server converts nvarchar
                     foreach (var value in values)
-                    {
-                        // untyped, so PostgreSQL converts the text by context as SQL Server converts nvarchar
-                        if (value is string)
-                            cmd.Parameters.Add(new NpgsqlParameter { Value = value, NpgsqlDbType = NpgsqlDbType.Unknown });
-                        else
-                            cmd.Parameters.Add(new NpgsqlParameter { Value = value ?? DBNull.Value });
-                    }
+                        cmd.Parameters.Add(new NpgsqlParameter { Value = (object)value ?? DBNull.Value, NpgsqlDbType = NpgsqlDbType.Unknown });
 
                     using (var reader = cmd.ExecuteReader())
                     {
                         do
                         {
-                            if (reader.FieldCount == 0)
-                            {
-                                Done(w, 0x01 | 0x10, Math.Max(reader.RecordsAffected, 0));
-                                continue;
-                            }
-
                             var rows = new List<object[]>();
                             while (reader.Read())
                             {
@@ -456,21 +443,12 @@ namespace SqlServer
         }
 
         /// <summary>
-        /// A parameter's TYPE_INFO and value: nvarchar (PLP when its length is max) or an integer.
+        /// A parameter's TYPE_INFO and value: nvarchar, PLP when its length is max.
         /// </summary>
-        public object Value()
+        public string Value()
         {
             var type = Byte();
-            if (type == 0x26)
-            {
-                Byte();
-                var length = Byte();
-                _position += length;
-                return length == 0 ? null : length == 1 ? _data[_position - 1] : length == 2 ? BitConverter.ToInt16(_data, _position - 2)
-                    : length == 4 ? BitConverter.ToInt32(_data, _position - 4) : (object)BitConverter.ToInt64(_data, _position - 8);
-            }
-
-            if (type != 0xE7 && type != 0xEF)
+            if (type != 0xE7)
                 throw new NotSupportedException(string.Format("parameter type 0x{0:X2}", type));
 
             var maxLength = UShort();

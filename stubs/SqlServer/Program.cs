@@ -121,7 +121,6 @@ namespace SqlServer
                 pg = null;
                 w = new Writer();
                 Error(w, ex.Message);
-                Done(w, 0x02, 0);
             }
 
             tds.Send(w.ToArray());
@@ -201,7 +200,6 @@ namespace SqlServer
                 Console.WriteLine(ex.Message);
                 w = new Writer();
                 Error(w, ex.Message);
-                Done(w, 0x02, 0);
             }
 
             tds.Send(w.ToArray());
@@ -278,6 +276,9 @@ namespace SqlServer
             return type == typeof(short) ? 2 : type == typeof(int) ? 4 : 8;
         }
 
+        /// <summary>
+        /// An ERROR token, then DONE with the error bit.
+        /// </summary>
         static void Error(Writer w, string message)
         {
             var server = "SqlServer";
@@ -285,6 +286,7 @@ namespace SqlServer
             w.Bytes(BitConverter.GetBytes(50000)).Byte(1).Byte(16);
             w.UShort(message.Length).Bytes(Encoding.Unicode.GetBytes(message));
             w.BVarchar(server).BVarchar("").Bytes(BitConverter.GetBytes(1));
+            Done(w, 0x02, 0);
         }
 
         static Writer Done(Writer w, int status, long rowCount)

@@ -10,8 +10,6 @@ namespace ExportDoorDash.Tests
     /// </summary>
     public class ExportTests
     {
-        static readonly string Today = string.Format("{0:yyyyMMdd}", DateTime.Now);
-
         static string Day(int days)
         {
             return string.Format("{0:yyyy-MM-dd}", DateTime.Today.AddDays(days));
@@ -19,7 +17,7 @@ namespace ExportDoorDash.Tests
 
         static string[] Rows(Job job, string file)
         {
-            var lines = File.ReadAllLines(Path.Combine(job.Dir, "export", file));
+            var lines = File.ReadAllLines(Path.Combine(job.Export, file));
             return lines.Take(1).Concat(lines.Skip(1).OrderBy(l => l, StringComparer.Ordinal)).ToArray();
         }
 
@@ -38,9 +36,9 @@ namespace ExportDoorDash.Tests
                     "1,Main Street,1230000055,\"Acme Pumpkin Pie 1 EA\",Grocery,Pantry,499,0,1,,,,,,,,,,",
                     "1,Main Street,1230000066,\"Acme Candles 4 CT\",Grocery,Pantry,650,0,1,6.250%,,,,,,,,,",
                     "1,Main Street,20110000000,\"Fresh Farms Bananas 1 LB\",Fresh,Produce,69,1,1,,,,,,,,,,",
-                }, Rows(job, "pricing_1_" + Today + ".csv"));
+                }, Rows(job, "pricing_1_" + Job.Today + ".csv"));
                 // only exactly "Y" exports sales
-                Assert.False(File.Exists(Path.Combine(job.Dir, "export", "sales_1_" + Today + ".csv")));
+                Assert.False(File.Exists(Path.Combine(job.Export, "sales_1_" + Job.Today + ".csv")));
             }
         }
 
@@ -56,7 +54,7 @@ namespace ExportDoorDash.Tests
                     "1,Main Street," + Day(-30) + ",1230000066,\"Acme Candles 4 CT\",1.00,0,Grocery",
                     "1,Main Street," + Day(-20) + ",1230000055,\"Acme Pumpkin Pie 1 EA\",2.00,0,Grocery",
                     "1,Main Street," + Day(-10) + ",1230000011,\"Acme Cola 2 LTR\",3.00,0,Grocery",
-                }, Rows(job, "sales_1_" + Today + ".csv"));
+                }, Rows(job, "sales_1_" + Job.Today + ".csv"));
             }
         }
 
@@ -66,9 +64,9 @@ namespace ExportDoorDash.Tests
             using (var job = new Job().Set("Stores", null).Set("ExportSalesFile", "N").Set("DoorDashStoreId-2", "2002"))
             {
                 Assert.Equal(0, job.Run());
-                Assert.Equal(new[] { "pricing_1_" + Today + ".csv", "pricing_2002_" + Today + ".csv" },
-                    Directory.GetFiles(Path.Combine(job.Dir, "export")).Select(Path.GetFileName).OrderBy(f => f));
-                Assert.StartsWith("2002,Hill Road,1230000011,", Rows(job, "pricing_2002_" + Today + ".csv")[1]);
+                Assert.Equal(new[] { "pricing_1_" + Job.Today + ".csv", "pricing_2002_" + Job.Today + ".csv" },
+                    Job.Files(job.Export));
+                Assert.StartsWith("2002,Hill Road,1230000011,", Rows(job, "pricing_2002_" + Job.Today + ".csv")[1]);
             }
         }
 
@@ -77,16 +75,15 @@ namespace ExportDoorDash.Tests
         {
             using (var job = new Job().Set("Stores", "1").Set("ExportSalesFile", "N"))
             {
-                var archived = Path.Combine(job.Dir, "archive", string.Format("{0:yyyy}", DateTime.Today),
-                    string.Format("{0:MM}-{0:MMM}", DateTime.Today), "pricing_1_" + Today + ".csv");
+                var archived = Path.Combine(job.Archive, "pricing_1_" + Job.Today + ".csv");
 
                 Assert.Equal(0, job.Run());
-                Assert.Equal(File.ReadAllText(Path.Combine(job.Dir, "export", "pricing_1_" + Today + ".csv")), File.ReadAllText(archived));
+                Assert.Equal(File.ReadAllText(Path.Combine(job.Export, "pricing_1_" + Job.Today + ".csv")), File.ReadAllText(archived));
 
                 File.WriteAllText(archived, "first run");
                 Assert.Equal(0, job.Run());
                 Assert.Equal("first run", File.ReadAllText(archived + "^A"));
-                Assert.Equal(File.ReadAllText(Path.Combine(job.Dir, "export", "pricing_1_" + Today + ".csv")), File.ReadAllText(archived));
+                Assert.Equal(File.ReadAllText(Path.Combine(job.Export, "pricing_1_" + Job.Today + ".csv")), File.ReadAllText(archived));
             }
         }
 
@@ -97,7 +94,7 @@ namespace ExportDoorDash.Tests
             {
                 Assert.Equal(255, job.Run());
                 Assert.Contains("FTL", job.Output);
-                Assert.False(Directory.Exists(Path.Combine(job.Dir, "export")));
+                Assert.False(Directory.Exists(job.Export));
             }
         }
     }

@@ -20,6 +20,18 @@ namespace ExportDoorDash.Tests
 
         public string Output { get; private set; }
 
+        /// <summary>
+        /// The date stamp of today's file names.
+        /// </summary>
+        public static readonly string Today = string.Format("{0:yyyyMMdd}", DateTime.Now);
+
+        public string Export => Path.Combine(Dir, "export");
+
+        /// <summary>
+        /// Today's folder of the archive.
+        /// </summary>
+        public string Archive => Path.Combine(Dir, "archive", string.Format("{0:yyyy}", DateTime.Today), string.Format("{0:MM}-{0:MMM}", DateTime.Today));
+
         private readonly string _config;
 
         public Job()
@@ -67,6 +79,14 @@ namespace ExportDoorDash.Tests
                 Assert.True(process.WaitForExit(120000), "the program did not end");
                 return process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// The names of the files in a folder, in order.
+        /// </summary>
+        public static string[] Files(string dir)
+        {
+            return Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
 
         public void Dispose()

@@ -12,8 +12,6 @@ namespace ExportDoorDash.Tests
     {
         static readonly string Sshd = Path.Combine(Path.GetTempPath(), "ExportDoorDash-sshd");
 
-        static readonly string Today = string.Format("{0:yyyyMMdd}", DateTime.Now);
-
         static Job Sftp(string ftpDir)
         {
             return new Job()
@@ -24,11 +22,6 @@ namespace ExportDoorDash.Tests
                 .Set("FtpDir", ftpDir);
         }
 
-        static string[] Files(string dir)
-        {
-            return Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
-        }
-
         [Fact]
         public void FilesArriveAndLeaveTheExportDir()
         {
@@ -36,13 +29,12 @@ namespace ExportDoorDash.Tests
             using (var job = Sftp(ftpDir).Set("Stores", "1,2").Set("ExportSalesFile", "Y"))
             {
                 Assert.Equal(0, job.Run());
-                var archive = Path.Combine(job.Dir, "archive", string.Format("{0:yyyy}", DateTime.Today), string.Format("{0:MM}-{0:MMM}", DateTime.Today));
-                var written = new[] { "pricing_1_", "pricing_2_", "sales_1_", "sales_2_" }.Select(f => f + Today + ".csv").ToArray();
-                Assert.Equal(written, Files(ftpDir));
-                Assert.Equal(written, Files(archive));
+                var written = new[] { "pricing_1_", "pricing_2_", "sales_1_", "sales_2_" }.Select(f => f + Job.Today + ".csv").ToArray();
+                Assert.Equal(written, Job.Files(ftpDir));
+                Assert.Equal(written, Job.Files(job.Archive));
                 foreach (var file in written)
-                    Assert.Equal(File.ReadAllText(Path.Combine(archive, file)), File.ReadAllText(Path.Combine(ftpDir, file)));
-                Assert.Empty(Files(Path.Combine(job.Dir, "export")));
+                    Assert.Equal(File.ReadAllText(Path.Combine(job.Archive, file)), File.ReadAllText(Path.Combine(ftpDir, file)));
+                Assert.Empty(Job.Files(job.Export));
             }
 
             Directory.Delete(ftpDir, true);
@@ -55,7 +47,7 @@ namespace ExportDoorDash.Tests
             {
                 Assert.Equal(0, job.Run());
                 Assert.Contains("skipping upload: SshHostKeyFingerprint not set", job.Output);
-                Assert.Equal(new[] { "pricing_1_" + Today + ".csv" }, Files(Path.Combine(job.Dir, "export")));
+                Assert.Equal(new[] { "pricing_1_" + Job.Today + ".csv" }, Job.Files(job.Export));
             }
         }
 
@@ -66,10 +58,10 @@ namespace ExportDoorDash.Tests
             using (var job = Sftp(missing).Set("Stores", "1,2").Set("ExportSalesFile", "N"))
             {
                 Assert.Equal(0, job.Run());
-                Assert.Contains("error uploading export/pricing_1_" + Today + ".csv", job.Output);
-                Assert.Contains("error uploading export/pricing_2_" + Today + ".csv", job.Output);
+                Assert.Contains("error uploading export/pricing_1_" + Job.Today + ".csv", job.Output);
+                Assert.Contains("error uploading export/pricing_2_" + Job.Today + ".csv", job.Output);
                 Assert.Contains("No such file", job.Output);
-                Assert.Equal(new[] { "pricing_1_" + Today + ".csv", "pricing_2_" + Today + ".csv" }, Files(Path.Combine(job.Dir, "export")));
+                Assert.Equal(new[] { "pricing_1_" + Job.Today + ".csv", "pricing_2_" + Job.Today + ".csv" }, Job.Files(job.Export));
             }
         }
 
@@ -81,7 +73,7 @@ namespace ExportDoorDash.Tests
             {
                 Assert.Equal(255, job.Run());
                 Assert.Contains("FTL", job.Output);
-                Assert.Empty(Files(ftpDir));
+                Assert.Empty(Job.Files(ftpDir));
             }
 
             Directory.Delete(ftpDir, true);

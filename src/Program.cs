@@ -737,20 +737,20 @@ where
                         Log.Warning("{upc} is pounds", upc);
 
                     // Price_Quantity
-                    var dealQty_0 = Convert.ToInt32(dd.ElementAt(i++).Value);
-                    // This guard also protects the division by dealQty_0 in the sale comparison
+                    var dealQty = Convert.ToInt32(dd.ElementAt(i++).Value);
+                    // This guard also protects the division by dealQty in the sale comparison
                     // below.
-                    if (dealQty_0 == 0)
+                    if (dealQty == 0)
                     {
                         // a zero price quantity is not accepted, so override it with 1
-                        dealQty_0 = 1;
+                        dealQty = 1;
 
                         Log.Warning("{0} price mult is zero, overriding with 1", upc);
                     }
-                    sw.Write(string.Format("{0}{1}", dealQty_0, ','));
+                    sw.Write(string.Format("{0}{1}", dealQty, ','));
 
                     // Tax_Rate
-                    float taxRate_0 = 0;
+                    float taxRate = 0;
                     // Tax flags are read by position, after the deal quantity and before the
                     // deposit; the cast to bool throws if a column comes back null, because
                     // ElementAtOrDefault still yields an entry whose Value is null.
@@ -758,17 +758,17 @@ where
                     var taxB = (bool)dd.ElementAtOrDefault(i++).Value;
                     var taxC = (bool)dd.ElementAtOrDefault(i++).Value;
                     if (taxA)
-                        taxRate_0 += Shared.TaxARate;
+                        taxRate += Shared.TaxARate;
                     if (taxB)
-                        taxRate_0 += Shared.TaxBRate;
+                        taxRate += Shared.TaxBRate;
                     if (taxC)
-                        taxRate_0 += Shared.TaxCRate;
+                        taxRate += Shared.TaxCRate;
 
                     // The rate is the sum of the store-wide A, B and C rates that apply; with 6.25
                     // and 1.00 it is written as "7.250%". When no tax flag is set the field is
                     // left empty, not written as 0.
-                    if (taxRate_0 > 0.0f)
-                        sw.Write(string.Format("{0:f3}%{1}", taxRate_0, ','));
+                    if (taxRate > 0.0f)
+                        sw.Write(string.Format("{0:f3}%{1}", taxRate, ','));
                     else
                         sw.Write("{0}", ',');
 
@@ -793,7 +793,7 @@ where
                     var newUnitPrice = priceAmt / priceMult;
 
                     // DoorDash doesn't like it when Unit_Price == Sale_price
-                    var useNewPrice = newUnitPrice > 0 && newUnitPrice < unitPrice / dealQty_0;
+                    var useNewPrice = newUnitPrice > 0 && newUnitPrice < unitPrice / dealQty;
                     if (useNewPrice)
                     {
                         sw.Write(string.Format("{0:g0}{1}", priceAmt * 100, ','));

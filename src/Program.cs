@@ -119,22 +119,16 @@ namespace CydeRex
             if (File.Exists(destFile))
             {
                 var newPath = "";
-                var fileExists = false;
                 // When a file with the same name is already archived, the old copy is renamed with
                 // ^A, ^B and so on, taking the first free letter, so the new copy can keep the
                 // plain name.
                 var suffix = 65; // ASCII Decimal for 'A'
                 do
                 {
-                    char c = (char)suffix;
-                    newPath = "^" + c;
-
-                    newPath = destFile + newPath;
+                    newPath = destFile + "^" + (char)suffix;
 
                     suffix++;
-
-                    fileExists = File.Exists(newPath);
-                } while (fileExists);
+                } while (File.Exists(newPath));
 
                 // Moving the old copy aside first is what lets File.Copy below succeed, since it
                 // does not overwrite an existing file.

@@ -858,8 +858,7 @@ where
         static string GetOutputFilePath(string dir, string name, string timestamp)
         {
             var fileName = string.Format("{0}_{1}.csv", name, timestamp);
-            var path = Path.Combine(dir, fileName);
-            return path;
+            return Path.Combine(dir, fileName);
         }
 
         static List<int> GetStoreIds(SqlConnection cn)
@@ -885,7 +884,7 @@ where
                 var storeConfigs = cn.Query<StoreConfigPoco>("SELECT * FROM StoreConfig WHERE SoftwareVersion<>'HQ' ORDER BY StoreId").ToList();
 
                 foreach (var sc in storeConfigs)
-                    storeIds.Add((int)sc.StoreId);
+                    storeIds.Add(sc.StoreId);
             }
 
             return storeIds;

@@ -92,7 +92,7 @@ namespace ExportDoorDash.Tests
         {
             using (var job = new Job().Set("Stores", "1,Main"))
             {
-                Assert.Equal(255, job.Run());
+                Assert.Equal(Job.Failed, job.Run());
                 Assert.Contains("FTL", job.Output);
                 Assert.False(Directory.Exists(job.Export));
             }

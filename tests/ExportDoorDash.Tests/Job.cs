@@ -21,6 +21,11 @@ namespace ExportDoorDash.Tests
         public string Output { get; private set; }
 
         /// <summary>
+        /// The exit code -1, as the process reports it.
+        /// </summary>
+        public const int Failed = 255;
+
+        /// <summary>
         /// The date stamp of today's file names.
         /// </summary>
         public static readonly string Today = string.Format("{0:yyyyMMdd}", DateTime.Now);

@@ -5,15 +5,12 @@ namespace ExportDoorDash.Tests
 {
     public class StartTests
     {
-        // exit code -1, as the process reports it
-        const int Failed = 255;
-
         [Fact]
         public void UnsetInstallTypeStopsTheExport()
         {
             using (var job = new Job().Set("InstallType", null))
             {
-                Assert.Equal(Failed, job.Run());
+                Assert.Equal(Job.Failed, job.Run());
                 Assert.Contains("ExportDoorDash only works for InstallType 'SS' or 'HQ'", job.Output);
             }
         }
@@ -24,7 +21,7 @@ namespace ExportDoorDash.Tests
             using (var job = new Job())
             using (var running = new Mutex(true, "Global\\ExportDoorDash"))
             {
-                Assert.Equal(Failed, job.Run());
+                Assert.Equal(Job.Failed, job.Run());
                 Assert.DoesNotContain("departments excluded", job.Output);
                 running.ReleaseMutex();
             }

@@ -71,7 +71,7 @@ namespace ExportDoorDash.Tests
             var ftpDir = Directory.CreateTempSubdirectory("ExportDoorDash-ftp").FullName;
             using (var job = Sftp(ftpDir).Set("SshHostKeyFingerprint", "ssh-ed25519 255 " + Convert.ToBase64String(new byte[32]).TrimEnd('=')).Set("Stores", "1"))
             {
-                Assert.Equal(255, job.Run());
+                Assert.Equal(Job.Failed, job.Run());
                 Assert.Contains("FTL", job.Output);
                 Assert.Empty(Job.Files(ftpDir));
             }
